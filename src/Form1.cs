@@ -220,7 +220,7 @@ namespace webbrowsertest
                     string browserURL = toolStripComboBox1.Text;
                     string browserURLSearch = browserURL;
 
-                    if (toolStripComboBox1.Text.Length == 0)
+                    if (toolStripComboBox1.Text.Length != 0)
                     {
                         try
                         {
@@ -249,7 +249,7 @@ namespace webbrowsertest
                                 {
                                     browserURL = browserURL.Substring(0, browserURL.Length - 1);
                                 }
-                                string host = "https://sb-ssl.google.com/safebrowsing/api/lookup?client=api&apikey=YOUR_API_KEY&appver=1.0&pver=3.0&url=";
+                                string host = System.Configuration.ConfigurationManager.AppSettings["SafeBrowsingLookup"];
                                 host += browserURL;
                                 var url = host;
                                 var req = (HttpWebRequest)WebRequest.Create(url);
@@ -531,7 +531,7 @@ namespace webbrowsertest
                         {
                             browserURL = browserURL.Substring(0, browserURL.Length - 1);
                         }
-                        string host = "https://sb-ssl.google.com/safebrowsing/api/lookup?client=api&apikey=YOUR_API_KEY&appver=1.0&pver=3.0&url=";
+                        string host = System.Configuration.ConfigurationManager.AppSettings["SafeBrowsingLookup"];
                         host += browserURL;
                         var url = host;
                         var req = (HttpWebRequest)WebRequest.Create(url);
@@ -686,7 +686,7 @@ namespace webbrowsertest
                 Rectangle rect = new Rectangle(e.Bounds.X, e.Bounds.Y + 4, e.Bounds.Width, e.Bounds.Height - 4);
                 e.Graphics.DrawString(text, fnt, brsh, rect, format);
 
-                Bitmap bit = new Bitmap(_path + "\\maxsafebrowser resource\\close-tab-over02.bmp");
+                Bitmap bit = new Bitmap(Path.Combine(_path, "maxsafebrowser resource", "close-tab-over02.bmp"));
                 using (bit)
                 {
                     e.Graphics.DrawImage(bit, new Rectangle(e.Bounds.X + 176, e.Bounds.Y + 2, 22, 20));
