@@ -15,7 +15,7 @@ namespace Gecko
     public class GeckoWebBrowser : Control
     {
         private static readonly Regex Parts = new Regex(
-            @"<a\b([^>]*)>(.*?)</a>|<input\b([^>]*)>|<textarea\b[^>]*>(.*?)</textarea>|<(br|p|div|h\d|li|tr)\b[^>]*>|<[^>]*>|([^<]+)",
+            @"<a\b([^>]*)>(.*?)</a>|<input\b([^>]*)>|<(br|p|div|h\d|li|tr)\b[^>]*>|<[^>]*>|([^<]+)",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         private readonly List<Uri> history = new List<Uri>();
@@ -143,17 +143,13 @@ namespace Gecko
                 {
                     shown = new TextBox { Text = Attribute(part.Groups[3].Value, "value") ?? "", Width = 200 };
                 }
-                else if (part.Groups[4].Success)
-                {
-                    shown = new TextBox { Text = WebUtility.HtmlDecode(part.Groups[4].Value), Multiline = true, Width = 300, Height = 80 };
-                }
-                else if (part.Groups[5].Success && page.Controls.Count > 0)
+                else if (part.Groups[4].Success && page.Controls.Count > 0)
                 {
                     page.SetFlowBreak(page.Controls[page.Controls.Count - 1], true);
                 }
-                else if (part.Groups[6].Success && PlainText(part.Groups[6].Value).Length > 0)
+                else if (part.Groups[5].Success && PlainText(part.Groups[5].Value).Length > 0)
                 {
-                    shown = new Label { Text = PlainText(part.Groups[6].Value), AutoSize = true };
+                    shown = new Label { Text = PlainText(part.Groups[5].Value), AutoSize = true };
                 }
                 if (shown != null)
                 {
