@@ -63,15 +63,17 @@ namespace webbrowsertest
                 vkbdTarget = null;
 
             }
-            catch (Exception)
+            catch (Exception et)
             {
+                MessageBox.Show(et.Message);
+                throw;
             }
         }
 
         private void LauncherDialog_Download(object sender, LauncherDialogEvent e)
         {
             nsILocalFile appDataDir = Xpcom.CreateInstance<nsILocalFile>("@mozilla.org/file/local;1");
-            using (var p = new nsAString(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\temp.tmp"))
+            using (var p = new nsAString(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "temp.tmp")))
                 appDataDir.InitWithPath(p);
 
             SaveFileDialog sfd2 = new SaveFileDialog();
@@ -250,7 +252,7 @@ namespace webbrowsertest
                                     browserURL = browserURL.Substring(0, browserURL.Length - 1);
                                 }
                                 string host = System.Configuration.ConfigurationManager.AppSettings["SafeBrowsingLookup"];
-                                host += browserURL;
+                                host += Uri.EscapeDataString(browserURL);
                                 var url = host;
                                 var req = (HttpWebRequest)WebRequest.Create(url);
                                 var resp = (HttpWebResponse)req.GetResponse();
@@ -270,6 +272,7 @@ namespace webbrowsertest
                                 }
                                 else
                                 {
+                                    resp.Close();
                                     if (UserID == 0)
                                     {
                                         TabPage newtab = new TabPage();
@@ -346,6 +349,7 @@ namespace webbrowsertest
         {
             try
             {
+                GeckoWebBrowser browser = (GeckoWebBrowser)sender;
                 if (this.tabControl1.TabPages.Count <= 0)
                 {
                     Text = "Max Safe Browser";
@@ -354,27 +358,27 @@ namespace webbrowsertest
                 
                 toolStripComboBox1.Text = "";
 
-                Text = webBrowser1.DocumentTitle + " - Max Safe Browser";
+                Text = browser.DocumentTitle + " - Max Safe Browser";
                 tabControl1.SelectedTab.ForeColor = System.Drawing.Color.Violet;
                 try
                 {
                     if (UserTab >= 0)
                     {
-                        tabControl1.TabPages[UserTab].Text = webBrowser1.DocumentTitle;
+                        browser.Parent.Text = browser.DocumentTitle;
                     }
 
                     else
                     {
-                        tabControl1.TabPages[tabControl1.SelectedIndex].Text = webBrowser1.DocumentTitle;
+                        tabControl1.TabPages[tabControl1.SelectedIndex].Text = browser.DocumentTitle;
                     }
                 }
                 catch(Exception)
                 {
-                    tabControl1.TabPages[tabControl1.SelectedIndex].Text = webBrowser1.DocumentTitle;
+                    tabControl1.TabPages[tabControl1.SelectedIndex].Text = browser.DocumentTitle;
                 }
                 tabControl1.ItemSize = new Size(200, 20);
                 tabControl1.SizeMode = TabSizeMode.Fixed;
-                toolStripComboBox1.Text = webBrowser1.Url.ToString();
+                toolStripComboBox1.Text = browser.Url.ToString();
             }
             catch(Exception)
             {
@@ -434,7 +438,7 @@ namespace webbrowsertest
                         webBrowser1 = new GeckoWebBrowser();
                         webBrowser1.Parent = this.tabControl1.Parent;
 
-                        webBrowser1.Name = "Page" + tabControl1.TabPages.Count + 1;
+                        webBrowser1.Name = "Page" + (tabControl1.TabPages.Count + 1);
                         webBrowser1.Dock = DockStyle.Fill;
                         webBrowser1.Navigate("http://www.google.com");
                         newtab.Controls.Add(webBrowser1);
@@ -532,7 +536,7 @@ namespace webbrowsertest
                             browserURL = browserURL.Substring(0, browserURL.Length - 1);
                         }
                         string host = System.Configuration.ConfigurationManager.AppSettings["SafeBrowsingLookup"];
-                        host += browserURL;
+                        host += Uri.EscapeDataString(browserURL);
                         var url = host;
                         var req = (HttpWebRequest)WebRequest.Create(url);
                         var resp = (HttpWebResponse)req.GetResponse();
@@ -552,6 +556,7 @@ namespace webbrowsertest
                         }
                         else
                         {
+                            resp.Close();
                             if (UserID == 0)
                             {
                                 TabPage newtab = new TabPage();
@@ -671,12 +676,14 @@ namespace webbrowsertest
                     Rectangle backgroundDetail = e.Bounds;
                     LinearGradientBrush linearBrush = new LinearGradientBrush(backgroundDetail, Color.White, Color.LightGray, LinearGradientMode.BackwardDiagonal);
                     e.Graphics.FillRectangle(linearBrush, e.Bounds);
+                    linearBrush.Dispose();
                 }
                 if (greencolor.Contains(e.Index))
                 {
                     Rectangle backgroundDetail = e.Bounds;
                     LinearGradientBrush linearBrush = new LinearGradientBrush(backgroundDetail, Color.White, Color.LightGray, LinearGradientMode.BackwardDiagonal);
                     e.Graphics.FillRectangle(linearBrush, e.Bounds);
+                    linearBrush.Dispose();
                 }
                 var _path = Application.StartupPath;
                 Font fnt = e.Font;
@@ -685,6 +692,8 @@ namespace webbrowsertest
                 StringFormat format = new StringFormat();
                 Rectangle rect = new Rectangle(e.Bounds.X, e.Bounds.Y + 4, e.Bounds.Width, e.Bounds.Height - 4);
                 e.Graphics.DrawString(text, fnt, brsh, rect, format);
+                brsh.Dispose();
+                format.Dispose();
 
                 Bitmap bit = new Bitmap(Path.Combine(_path, "maxsafebrowser resource", "close-tab-over02.bmp"));
                 using (bit)
@@ -747,7 +756,10 @@ namespace webbrowsertest
                 refBrowser = null;
                 vkbdTarget = null;
             }
-            tabControl1.TabPages.Remove(tabControl1.TabPages[i]);
+            TabPage page = tabControl1.TabPages[i];
+            tabControl1.TabPages.Remove(page);
+            page.Controls.Remove(webBrowser1);
+            page.Dispose();
             if (tabControl1.TabCount < 1)
             {
                 tabControl1.Visible = false;
@@ -819,6 +831,7 @@ namespace webbrowsertest
         {
             try
             {
+                webBrowser1 = (GeckoWebBrowser)this.tabControl1.SelectedTab.Controls[0];
                 string temp = ((GeckoWebBrowser)this.tabControl1.SelectedTab.Controls[0]).Url.AbsoluteUri.ToString();
                 Text = this.tabControl1.SelectedTab.Text + " - Max Safe Browser";
                 toolStripComboBox1.Text = temp;

@@ -126,7 +126,7 @@ namespace webbrowsertest.Tests
     }
 
     // The tests' pages on 127.0.0.1: /<name> is a page titled "Page <name>" with a link that opens
-    // /second in a new window and a text field; /file.bin is a file; /slow waits for Release.
+    // /second in a new window and a text field; /file.bin is a file; /slow... waits for Release.
     internal static class Pages
     {
         public static readonly string Root = "http://127.0.0.1:8091/";
@@ -151,7 +151,7 @@ namespace webbrowsertest.Tests
             {
                 Requested.Add(name);
             }
-            if (name == "slow")
+            if (name.StartsWith("slow"))
             {
                 Release.WaitOne(15000);
             }

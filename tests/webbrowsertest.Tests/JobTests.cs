@@ -204,12 +204,15 @@ namespace webbrowsertest.Tests
             using (var browser = new Browser())
             {
                 browser.Open("first");
+                TabPage first = browser.Tabs.SelectedTab;
+                GeckoWebBrowser firstPage = browser.Page;
                 browser.Open("second");
                 for (int open = 2; open > 0; open--)
                 {
                     var mark = browser.Tabs.GetTabRect(0);
                     Browser.MouseClick(browser.Tabs, mark.X + 180, mark.Y + 8);
                     Assert.Equal(open - 1, browser.Tabs.TabCount);
+                    Assert.True(first.IsDisposed && firstPage.IsDisposed);
                 }
                 Assert.False(browser.Tabs.Visible);
                 Assert.Equal("", browser.Address.Text);
@@ -218,15 +221,26 @@ namespace webbrowsertest.Tests
         }
 
         [Fact]
-        public void SwitchingTabs_TitleAndAddressFollowTheTab()
+        public void SwitchingTabs_TitleAndAddressFollowTheTab_WhichLoadsInItsOwnPage()
         {
             using (var browser = new Browser())
             {
                 browser.Open("first");
+                Pages.Release.Reset();
+                browser.Address.Text = Pages.Root + "slowtab";
+                browser.Click("toolStripButton4");
+                Browser.WaitFor(() => Pages.Count("slowtab") == 1);
                 browser.Open("second");
+                Pages.Release.Set();
+                Browser.WaitFor(() => browser.Tabs.TabPages[0].Text == "Page slowtab");
+                Assert.Equal("Page second", browser.Tabs.TabPages[1].Text);
+
                 browser.Tabs.SelectedIndex = 0;
-                Assert.StartsWith("Page first - ", browser.Form.Text);
-                Assert.Equal(Pages.Root + "first", browser.Address.Text);
+                Assert.StartsWith("Page slowtab - ", browser.Form.Text);
+                Assert.Equal(Pages.Root + "slowtab", browser.Address.Text);
+                browser.Load("first");
+                Assert.Equal("Page first", browser.Page.DocumentTitle);
+                Assert.Equal("Page second", ((GeckoWebBrowser)browser.Tabs.TabPages[1].Controls[0]).DocumentTitle);
             }
         }
 
