@@ -72,9 +72,9 @@ namespace webbrowsertest
 
         private void LauncherDialog_Download(object sender, LauncherDialogEvent e)
         {
-            nsILocalFile appDataDir = Xpcom.CreateInstance<nsILocalFile>("@mozilla.org/file/local;1");
+            nsILocalFile tempFile = Xpcom.CreateInstance<nsILocalFile>("@mozilla.org/file/local;1");
             using (var p = new nsAString(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "temp.tmp")))
-                appDataDir.InitWithPath(p);
+                tempFile.InitWithPath(p);
 
             SaveFileDialog sfd2 = new SaveFileDialog();
             {
@@ -88,21 +88,20 @@ namespace webbrowsertest
                     Stream fileStream;
                     if ((fileStream = sfd2.OpenFile()) != null)
                     {
-                        var lptsip = IOService.CreateNsIUri(e.Url);
-                        var tmsspp = IOService.CreateNsIUri(new Uri(sfd2.FileName).AbsoluteUri);
-                        var nsastud = new nsAString(Path.GetFileName(sfd2.FileName));
+                        var source = IOService.CreateNsIUri(e.Url);
+                        var target = IOService.CreateNsIUri(new Uri(sfd2.FileName).AbsoluteUri);
+                        var displayName = new nsAString(Path.GetFileName(sfd2.FileName));
                         var persist = Xpcom.CreateInstance<nsIWebBrowserPersist>("@mozilla.org/embedding/browser/nsWebBrowserPersist;1");
-                        nsIDownloadManager manager = null;
-                        manager = Xpcom.CreateInstance<nsIDownloadManager>("@mozilla.org/download-manager;1");
+                        nsIDownloadManager manager = Xpcom.CreateInstance<nsIDownloadManager>("@mozilla.org/download-manager;1");
                         nsIDownload dl = manager.AddDownload(
-                            0, lptsip, tmsspp, nsastud,
+                            0, source, target, displayName,
                             e.Mime, 0, null, (nsICancelable)persist, false);
                         if (dl != null)
                         {
                             persist.SetPersistFlagsAttribute(16418u);
 
                             persist.SetProgressListenerAttribute((nsIWebProgressListener)dl);
-                            persist.SaveURI(lptsip, null, null, null, null, (nsISupports)tmsspp, null);
+                            persist.SaveURI(source, null, null, null, null, (nsISupports)target, null);
                         }
                         fileStream.Close();
                     }
