@@ -48,13 +48,11 @@ namespace webbrowsertest
             {
                 InitializeComponent();
 
-                string stg = Application.StartupPath;
-
                 MaximumSize = new Size(1492, 900);
                 MinimumSize = new Size(700, 900);
                 tabControl1.Size = this.Size;
                 WindowState = FormWindowState.Maximized;
-                Gecko.Xpcom.Initialize(stg + "\\xulrunner-29.0.en-US.win32\\xulrunner");
+                Gecko.Xpcom.Initialize(Application.StartupPath + "\\xulrunner-29.0.en-US.win32\\xulrunner");
 
 
                 webBrowser1 = new GeckoWebBrowser();
@@ -156,24 +154,24 @@ namespace webbrowsertest
 
             if (keybrd.isShiftPressed() == true)
             {
-                keyEvent.InitKeyEvent(new nsAString("keydown"), true, true, null, false, false, true, false, (uint)keybrd.UnModifiedButton, 0);
+                keyEvent.InitKeyEvent(new nsAString("keydown"), true, true, null, false, false, true, false, keybrd.UnModifiedButton, 0);
                 vkbdTarget.DispatchEvent(domEvent);
 
-                keyEvent.InitKeyEvent(new nsAString("keypress"), true, true, null, false, false, true, false, KeyBuff, (uint)keybrd.InputData);
+                keyEvent.InitKeyEvent(new nsAString("keypress"), true, true, null, false, false, true, false, KeyBuff, keybrd.InputData);
                 vkbdTarget.DispatchEvent(domEvent);
 
-                keyEvent.InitKeyEvent(new nsAString("keyup"), true, true, null, false, false, true, false, (uint)keybrd.UnModifiedButton, 0);
+                keyEvent.InitKeyEvent(new nsAString("keyup"), true, true, null, false, false, true, false, keybrd.UnModifiedButton, 0);
                 vkbdTarget.DispatchEvent(domEvent);
             }
             else
             {
-                keyEvent.InitKeyEvent(new nsAString("keydown"), true, true, null, false, false, false, false, (uint)keybrd.InputData, 0);
+                keyEvent.InitKeyEvent(new nsAString("keydown"), true, true, null, false, false, false, false, keybrd.InputData, 0);
                 vkbdTarget.DispatchEvent(domEvent);
 
-                keyEvent.InitKeyEvent(new nsAString("keypress"), true, true, null, false, false, false, false, KeyBuff, (uint)keybrd.InputData);
+                keyEvent.InitKeyEvent(new nsAString("keypress"), true, true, null, false, false, false, false, KeyBuff, keybrd.InputData);
                 vkbdTarget.DispatchEvent(domEvent);
 
-                keyEvent.InitKeyEvent(new nsAString("keyup"), true, true, null, false, false, false, false, (uint)keybrd.InputData, 0);
+                keyEvent.InitKeyEvent(new nsAString("keyup"), true, true, null, false, false, false, false, keybrd.InputData, 0);
                 vkbdTarget.DispatchEvent(domEvent);
             }
         }
@@ -181,8 +179,7 @@ namespace webbrowsertest
         {
             try
             {
-                GeckoWebBrowser browser;
-                browser = (GeckoWebBrowser)this.tabControl1.SelectedTab.Controls[0];
+                GeckoWebBrowser browser = (GeckoWebBrowser)this.tabControl1.SelectedTab.Controls[0];
                 browser.GoBack(); UserID = 1;
             }
             catch (Exception)
@@ -194,8 +191,7 @@ namespace webbrowsertest
         {
             try
             {
-                GeckoWebBrowser browser;
-                browser = (GeckoWebBrowser)this.tabControl1.SelectedTab.Controls[0];
+                GeckoWebBrowser browser = (GeckoWebBrowser)this.tabControl1.SelectedTab.Controls[0];
                 browser.GoForward();
                 UserID = 1;
             }
@@ -233,7 +229,6 @@ namespace webbrowsertest
                             {
                                 browserURL = browserURLSearch;
 
-                                TabPage searchtab = new TabPage();
                                 int countTabs = this.tabControl1.TabPages.Count;
 
 
@@ -250,9 +245,8 @@ namespace webbrowsertest
                                 {
                                     browserURL = browserURL.Substring(0, browserURL.Length - 1);
                                 }
-                                string host = System.Configuration.ConfigurationManager.AppSettings["SafeBrowsingLookup"];
-                                host += Uri.EscapeDataString(browserURL);
-                                var url = host;
+                                string url = System.Configuration.ConfigurationManager.AppSettings["SafeBrowsingLookup"];
+                                url += Uri.EscapeDataString(browserURL);
                                 var req = (HttpWebRequest)WebRequest.Create(url);
                                 var resp = (HttpWebResponse)req.GetResponse();
 
@@ -477,8 +471,7 @@ namespace webbrowsertest
                     bool reslt1 = NetworkInterface.GetIsNetworkAvailable();
                     if (reslt1 == true)
                     {
-                        GeckoWebBrowser browser;
-                        browser = (GeckoWebBrowser)this.tabControl1.SelectedTab.Controls[0];
+                        GeckoWebBrowser browser = (GeckoWebBrowser)this.tabControl1.SelectedTab.Controls[0];
                         browser.Stop();
                         UserID = 1;
                     }
@@ -518,7 +511,6 @@ namespace webbrowsertest
                     {
                         browserURL = browserURLSearch;
 
-                        TabPage searchtab = new TabPage();
                         int countTabs = this.tabControl1.TabPages.Count;
 
 
@@ -534,9 +526,8 @@ namespace webbrowsertest
                         {
                             browserURL = browserURL.Substring(0, browserURL.Length - 1);
                         }
-                        string host = System.Configuration.ConfigurationManager.AppSettings["SafeBrowsingLookup"];
-                        host += Uri.EscapeDataString(browserURL);
-                        var url = host;
+                        string url = System.Configuration.ConfigurationManager.AppSettings["SafeBrowsingLookup"];
+                        url += Uri.EscapeDataString(browserURL);
                         var req = (HttpWebRequest)WebRequest.Create(url);
                         var resp = (HttpWebResponse)req.GetResponse();
 
@@ -586,7 +577,7 @@ namespace webbrowsertest
                 }
                 catch (Exception et)
                 {
-                    string errM = et.Message.ToString();
+                    string errM = et.Message;
                     if(errM.Contains("Object reference"))
                     {
                         UserVk = 1;
@@ -672,19 +663,16 @@ namespace webbrowsertest
                 List<int> greencolor = new List<int>() { 4, 5, 6 };
                 if (bluecolor.Contains(e.Index))
                 {
-                    Rectangle backgroundDetail = e.Bounds;
-                    LinearGradientBrush linearBrush = new LinearGradientBrush(backgroundDetail, Color.White, Color.LightGray, LinearGradientMode.BackwardDiagonal);
+                    LinearGradientBrush linearBrush = new LinearGradientBrush(e.Bounds, Color.White, Color.LightGray, LinearGradientMode.BackwardDiagonal);
                     e.Graphics.FillRectangle(linearBrush, e.Bounds);
                     linearBrush.Dispose();
                 }
                 if (greencolor.Contains(e.Index))
                 {
-                    Rectangle backgroundDetail = e.Bounds;
-                    LinearGradientBrush linearBrush = new LinearGradientBrush(backgroundDetail, Color.White, Color.LightGray, LinearGradientMode.BackwardDiagonal);
+                    LinearGradientBrush linearBrush = new LinearGradientBrush(e.Bounds, Color.White, Color.LightGray, LinearGradientMode.BackwardDiagonal);
                     e.Graphics.FillRectangle(linearBrush, e.Bounds);
                     linearBrush.Dispose();
                 }
-                var _path = Application.StartupPath;
                 Font fnt = e.Font;
                 Brush brsh = new SolidBrush(Color.Black);
                 string text = tabControl1.TabPages[e.Index].Text;
@@ -694,8 +682,7 @@ namespace webbrowsertest
                 brsh.Dispose();
                 format.Dispose();
 
-                Bitmap bit = new Bitmap(Path.Combine(_path, "maxsafebrowser resource", "close-tab-over02.bmp"));
-                using (bit)
+                using (Bitmap bit = new Bitmap(Path.Combine(Application.StartupPath, "maxsafebrowser resource", "close-tab-over02.bmp")))
                 {
                     e.Graphics.DrawImage(bit, new Rectangle(e.Bounds.X + 176, e.Bounds.Y + 2, 22, 20));
 
@@ -750,7 +737,7 @@ namespace webbrowsertest
         {
             // To check  if this is the current active browser
             // and remove its reference if it is.
-            if (refBrowser == (GeckoWebBrowser) tabControl1.TabPages[i].Controls[0])
+            if (refBrowser == tabControl1.TabPages[i].Controls[0])
             {
                 refBrowser = null;
                 vkbdTarget = null;
@@ -831,7 +818,7 @@ namespace webbrowsertest
             try
             {
                 webBrowser1 = (GeckoWebBrowser)this.tabControl1.SelectedTab.Controls[0];
-                string temp = ((GeckoWebBrowser)this.tabControl1.SelectedTab.Controls[0]).Url.AbsoluteUri.ToString();
+                string temp = ((GeckoWebBrowser)this.tabControl1.SelectedTab.Controls[0]).Url.AbsoluteUri;
                 Text = this.tabControl1.SelectedTab.Text + " - Max Safe Browser";
                 toolStripComboBox1.Text = temp;
             }
