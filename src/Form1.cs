@@ -490,7 +490,7 @@ namespace webbrowsertest
             }
         }
 
-        private void toolStripTextBox1_KeyDown(object sender, KeyEventArgs e)
+        private void toolStripComboBox1_KeyDown(object sender, KeyEventArgs e)
         {
             UserVk = 0;
             if (e.KeyCode == Keys.Return)

@@ -53,7 +53,7 @@ namespace webbrowsertest.Tests
         public void Enter(string text)
         {
             Address.Text = text;
-            typeof(Form1).GetMethod("toolStripTextBox1_KeyDown", BindingFlags.Instance | BindingFlags.NonPublic)
+            typeof(Form1).GetMethod("toolStripComboBox1_KeyDown", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(Form, new object[] { Address, new KeyEventArgs(Keys.Return) });
         }
 
