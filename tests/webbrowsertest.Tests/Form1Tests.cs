@@ -8,8 +8,8 @@ using Xunit;
 
 namespace webbrowsertest.Tests
 {
-    // One test a job of the browser (the jobs list), through Form1 as the program joins it.
-    public class JobTests
+    // What the browser offers a user, one test each, through Form1 as the program joins it.
+    public class Form1Tests
     {
         [Fact]
         public void Start_ShowsTheMaximizedWindowWithItsToolbarAndNoTabs()
